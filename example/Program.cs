@@ -17,7 +17,6 @@ internal static class Program
         Console.WriteLine("LocalContentCollectionsPath: " + Settings.GetLocalContentCollectionsPath());
         Console.WriteLine("TempPath: " + Settings.GetTempPath());
 
-        // Reading first fills memory from settings.json, so a set keeps the other values
         foreach (var key in new[] { "ServicePort", "LocalSitePort", "LocalSiteContent", "LogFile" })
         {
             Console.WriteLine(key + ": " + Settings.GetValue(key));

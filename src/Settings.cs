@@ -114,10 +114,13 @@ namespace Tekla.Warehouse.Common
 		/// <param name="value">Value for key.</param>
 		public static void SetValue(string key, object value)
         {
-            // This only updates memory and writes the file; the value is not checked here. The
-            // next GetValue rereads the file and resets out of range ports to their defaults.
+            // This loads the file, so the other stored values are kept, then updates memory and
+            // writes the file; the value is not checked here. The next GetValue rereads the file
+            // and resets out of range ports to their defaults.
             try
             {
+                GetValue(key);
+
                 switch (key)
                 {
                     case "ServicePort":

@@ -60,18 +60,18 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void SetValueSavesAllFieldsFromMemory()
+        public void SetValueSavesAllFieldsAndKeepsTheStoredOnes()
         {
-            Write(9001, 9002, "site.zip", "app.log");
-            Settings.GetValue("ServicePort");
+            // No read first, as in a fresh process: the values no other test uses must survive
+            Write(9011, 9012, "stored.zip", "app.log");
 
             Settings.SetValue("ServicePort", 9000);
             Settings.SetValue("LogFile", "other.log");
 
             var saved = Read();
             Assert.Equal(9000, (int)saved["servicePort"]);
-            Assert.Equal(9002, (int)saved["localSitePort"]);
-            Assert.Equal("site.zip", (string)saved["localSiteContent"]);
+            Assert.Equal(9012, (int)saved["localSitePort"]);
+            Assert.Equal("stored.zip", (string)saved["localSiteContent"]);
             Assert.Equal("other.log", (string)saved["logFile"]);
             Assert.Equal(9000, Settings.GetValue("ServicePort"));
         }
