@@ -211,9 +211,6 @@ namespace Tekla.Warehouse.Common
             // Save only after all as otherwise we will nuke the old stuff and keep only the last (overwrite) saved settings
             if (settingsChanged)
             {
-                // Written once, after all defaults are applied, so the file gets the full
-                // corrected set; saving inside each check would store a partly fixed set on every
-                // pass.
                 Save();
             }
 
